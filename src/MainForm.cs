@@ -7,7 +7,8 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using SharpPcap;
-using SharpPcap.WinPcap;
+using WinPcapDevice = SharpPcap.LibPcap.LibPcapLiveDevice;
+using ProtocolType = System.Net.Sockets.ProtocolType;
 using PacketDotNet;
 using System.Drawing;
 using System.Linq;
@@ -467,7 +468,7 @@ namespace HardwareUtility
         {
             IPv4Packet ip = (IPv4Packet)data.PayloadPacket;
             UdpPacket udp = (UdpPacket)ip.PayloadPacket;
-            if (ip.ValidIPChecksum && udp.ValidUDPChecksum)
+            if (ip.ValidIPChecksum && udp.ValidUdpChecksum)
             {
                 try
                 {
@@ -493,7 +494,7 @@ namespace HardwareUtility
                 // again after it changes.
                 foreach (TibboDSInfo ds in dses)
                 {
-                    if (ds.MacAddress.Equals(data.SourceHwAddress))
+                    if (ds.MacAddress.Equals(data.SourceHardwareAddress))
                     {
                         uicontext.Send((object a) => DeviceTree.Nodes.Remove(ds.Node), null);
                         dses.Remove(ds);
@@ -523,7 +524,7 @@ namespace HardwareUtility
         {
             try
             {
-                if (data.SourceHwAddress.Equals(updating.MacAddress))
+                if (data.SourceHardwareAddress.Equals(updating.MacAddress))
                 {
                     IPv4Packet ip = (IPv4Packet)data.PayloadPacket;
                     Packet udp = ip.PayloadPacket;

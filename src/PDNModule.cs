@@ -1,7 +1,11 @@
 using PacketDotNet;
 using SharpPcap;
 using SharpPcap.LibPcap;
-using SharpPcap.WinPcap;
+using WinPcapDevice = SharpPcap.LibPcap.LibPcapLiveDevice;
+using CaptureEventArgs = SharpPcap.PacketCapture;
+using DeviceMode = SharpPcap.DeviceModes;
+using ARPPacket = PacketDotNet.ArpPacket;
+using EthernetPacketType = PacketDotNet.EthernetType;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -63,7 +67,9 @@ namespace HardwareUtility
         {
             if (a)
             {
-                var dd = CaptureDeviceList.Instance;
+                // libpcap also lists pseudo devices with no MAC (any, nflog, bluetooth), which are
+                // no cards and may not open.
+                var dd = CaptureDeviceList.Instance.OfType<WinPcapDevice>().Where(d => d.MacAddress != null);
                 // Random starting IP identification, so each session starts at an unpredictable
                 // value.
                 ipid = (ushort)rnd.Next(65535);
@@ -93,10 +99,8 @@ namespace HardwareUtility
                                 if (!device.Started) throw new InvalidOperationException();
                                 caps.Add(device);
 
-                                // The name is the quoted part of the description; if there is no
-                                // quote, IndexOf returns -1 and Substring throws.
-                                string name = device.Description.Substring(device.Description.IndexOf("'"));
-                                name = name.Substring(0, name.LastIndexOf("'") + 1);
+                                // The name is the interface's friendly name, quoted.
+                                string name = "'" + device.Interface.FriendlyName + "'";
                                 string mac = device.MacAddress.ToString();
                                 // Turns the 12-hex-digit MAC into colon form, working from the
                                 // right so the earlier indexes stay valid: 001122334455 becomes
@@ -134,7 +138,7 @@ namespace HardwareUtility
             Packet p = null;
             try
             {
-                p = Packet.ParsePacket(e.Packet.LinkLayerType, e.Packet.Data);
+                p = Packet.ParsePacket(e.GetPacket().LinkLayerType, e.GetPacket().Data);
             }
             catch (Exception ex)
             {
@@ -198,7 +202,7 @@ namespace HardwareUtility
                         eth.PayloadPacket = ipv4;
                         // The checksums are computed after the layers are nested, because the UDP
                         // checksum covers the IPv4 pseudo-header.
-                        udp.UpdateUDPChecksum();
+                        udp.UpdateUdpChecksum();
                         udp.UpdateCalculatedValues();
                         ipv4.UpdateIPChecksum();
                         ipv4.UpdateCalculatedValues();
