@@ -135,6 +135,7 @@ namespace HardwareUtility
                 m.OnUDP += new PDNModule.OnUDPEvent(ProcessUDP);
                 m.Active = true;
                 es = new OldEventSink(Log);
+                es.OnEvent += new OldEventSinkDelegate(ProcessOldEvent);
                 es.Address = IPAddress.Any;
                 es.Port = 3182;
                 es.Active = true;
@@ -187,6 +188,16 @@ namespace HardwareUtility
                 es.Active = false;
             }
             catch { }
+        }
+
+        /// <summary>
+        /// Events from old devices on TCP 3182, and the sink's errors, which come with a null
+        /// event.
+        /// </summary>
+        private void ProcessOldEvent(OldEvent evt, Exception error)
+        {
+            if (evt != null) Log(String.Format("Событие от {0}: {1}", evt.SourceAddress, BitConverter.ToString(evt.Event)), null);
+            else Log("Ошибка приёма событий", error);
         }
 
         /// <summary>
