@@ -70,6 +70,7 @@ namespace HardwareUtility.Tests
         /// </summary>
         internal void Click(string button)
         {
+            WaitFor(() => Ui(() => Field<Button>(button).Enabled), 60, button + " enabled");
             Form.BeginInvoke((Action)(() => Field<Button>(button).PerformClick()));
         }
 
@@ -133,6 +134,21 @@ namespace HardwareUtility.Tests
             return Device(mac);
         }
 
+        /// <summary>
+        /// Enter on a line of a device, as a user edits it; the dialog opens without waiting.
+        /// </summary>
+        internal void Edit(string mac, string line)
+        {
+            Select(mac, line);
+            MethodInfo press = typeof(MainForm).GetMethod("DeviceTree_KeyPress", BindingFlags.NonPublic | BindingFlags.Instance);
+            Form.BeginInvoke((Action)(() => press.Invoke(Form, new object[] { null, new KeyPressEventArgs('\r') })));
+        }
+
+        internal System.Collections.Generic.List<string> Queue
+        {
+            get { return Ui(() => Field<System.Collections.Generic.List<string>>("dswritedata").ToList()); }
+        }
+
         internal void Search()
         {
             Click("button3");
@@ -148,6 +164,9 @@ namespace HardwareUtility.Tests
             Form dialog = null;
             WaitFor(() => (dialog = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == type))) != null, 10, type);
             Ui(() => answer(dialog));
+            // The modal loop ends after the dialog closes; the caller goes on once it has.
+            WaitFor(() => Ui(() => !Application.OpenForms.Cast<Form>().Contains(dialog)), 10, type + " closed");
+            Thread.Sleep(300);
         }
 
         internal void Confirm()
