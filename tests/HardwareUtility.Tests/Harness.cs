@@ -84,6 +84,16 @@ namespace HardwareUtility.Tests
             get { return Ui(() => Field<RichTextBox>("LogTextBox").Text); }
         }
 
+        /// <summary>
+        /// Waits until no device or chip search runs, then clears the log for the next step.
+        /// </summary>
+        internal void WaitIdle()
+        {
+            WaitFor(() => Ui(() => new[] { "FindDevBtn", "ChgDevAddrBtn", "FindChipBtn", "ChgChipAddrBtn" }.All(b => Field<Button>(b).Text != "Cancel")), 60, "search end");
+            Thread.Sleep(300);
+            Ui(() => Field<RichTextBox>("LogTextBox").ResetText());
+        }
+
         internal static void WaitFor(Func<bool> condition, int seconds, string what)
         {
             var sw = Stopwatch.StartNew();
