@@ -12,7 +12,7 @@ namespace HardwareUtility.Tests
         {
             using (var app = new App())
             {
-                Device.Shell("ip netns exec hu-dev1 bash -c 'exec 3<>/dev/tcp/10.99.0.1/3182; printf \"\\x10\\xf0\\x05\\xfb\" >&3; sleep 0.5; printf \"\\x20\" >&3; sleep 0.5; printf \"\\xe0\" >&3; sleep 0.5'");
+                Device.Shell("ip netns exec hu-dev1 bash -c 'exec 3<>/dev/tcp/10.99.0.1/3182; printf \"\\x07\\x10\\xf0\\x05\\xfb\" >&3; sleep 0.5; printf \"\\x20\" >&3; sleep 0.5; printf \"\\xe0\" >&3; sleep 0.5'");
                 app.WaitLog("Событие от 10.99.0.11: 20-E0", 10);
                 string log = app.Log;
                 int first = log.IndexOf("Событие от 10.99.0.11: 10-F0"), second = log.IndexOf("Событие от 10.99.0.11: 05-FB");

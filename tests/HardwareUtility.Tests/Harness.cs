@@ -217,9 +217,11 @@ namespace HardwareUtility.Tests
         internal const string Mac1 = "0.36.119.0.0.1";
         internal const string Mac2 = "0.36.119.0.0.2";
         private Process p;
+        private int n;
 
         internal Device(int n, string options)
         {
+            this.n = n;
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DeviceServer.exe");
             p = Process.Start(new ProcessStartInfo("ip", string.Format("netns exec hu-dev{0} mono {1} {2}", n, exe, options))
             {
@@ -243,6 +245,8 @@ namespace HardwareUtility.Tests
                 p.WaitForExit(5000);
             }
             catch { }
+            // Written settings stay on the card; the next test starts from the test network's own.
+            Shell(string.Format("ip -n hu-dev{0} addr flush dev dev0; ip -n hu-dev{0} addr add 10.99.0.1{0}/24 dev dev0", n));
         }
 
         internal static void Shell(string command)
