@@ -50,6 +50,18 @@ namespace HardwareUtility.Tests
             Assert.True(shown.Wait(30000), "window did not open");
         }
 
+        /// <summary>
+        /// A window whose broadcast search has listed the device, with the device selected.
+        /// </summary>
+        internal static App Found(string mac)
+        {
+            var app = new App();
+            app.Search();
+            app.WaitDevice(mac);
+            app.Select(mac);
+            return app;
+        }
+
         internal T Field<T>(string name)
         {
             return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);

@@ -5,20 +5,11 @@ namespace HardwareUtility.Tests
 {
     public class LbusTests
     {
-        private static App Found(string mac)
-        {
-            var app = new App();
-            app.Search();
-            app.WaitDevice(mac);
-            app.Select(mac);
-            return app;
-        }
-
         [Fact]
         public void FindDeviceScansUpToTheDeviceAndLogsIt()
         {
             using (new Device(2, Device.CLEM))
-            using (var app = Found(Device.Mac2))
+            using (var app = App.Found(Device.Mac2))
             {
                 app.SetValue("OldDevAddrUpDown", 8);
                 app.Click("FindDevBtn");
@@ -31,7 +22,7 @@ namespace HardwareUtility.Tests
         public void ChangeDeviceAddressMovesTheDevice()
         {
             using (new Device(1, Device.CLE))
-            using (var app = Found(Device.Mac1))
+            using (var app = App.Found(Device.Mac1))
             {
                 app.SetValue("OldDevAddrUpDown", 5);
                 app.SetValue("NewDevAddrUpDown", 7);
@@ -50,7 +41,7 @@ namespace HardwareUtility.Tests
         public void FindChipLogsPassportOrThatNoDeviceAnswers()
         {
             using (new Device(2, Device.CLEM))
-            using (var app = Found(Device.Mac2))
+            using (var app = App.Found(Device.Mac2))
             {
                 app.SetValue("OldDevAddrUpDown", 4);
                 app.Click("FindChipBtn");
@@ -68,7 +59,7 @@ namespace HardwareUtility.Tests
         public void ChangeChipAddressMovesTheChip()
         {
             using (new Device(1, Device.CLE))
-            using (var app = Found(Device.Mac1))
+            using (var app = App.Found(Device.Mac1))
             {
                 app.SetValue("OldDevAddrUpDown", 5);
                 app.SetValue("OldChipAddrUpDown", 3);

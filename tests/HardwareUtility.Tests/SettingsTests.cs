@@ -6,16 +6,23 @@ namespace HardwareUtility.Tests
 {
     public class SettingsTests
     {
+        /// <summary>
+        /// The CLE device found by the broadcast search, its name edited to Gamma.
+        /// </summary>
+        private static App Renamed()
+        {
+            var app = App.Found(Device.Mac1);
+            app.Edit(Device.Mac1, "Hostname:");
+            Assert.True(app.Type("Gamma"));
+            return app;
+        }
+
         [Fact]
         public void EditMarksLineAndQueuesSetting()
         {
             using (new Device(1, Device.CLE))
-            using (var app = new App())
+            using (var app = Renamed())
             {
-                app.Search();
-                app.WaitDevice(Device.Mac1);
-                app.Edit(Device.Mac1, "Hostname:");
-                Assert.True(app.Type("Gamma"));
                 Assert.Equal("Hostname: Gamma", app.Ui(() => app.Node(Device.Mac1, "Hostname:").Text));
                 Assert.Equal(Color.Red, app.Ui(() => app.Node(Device.Mac1, "Hostname:").ForeColor));
                 Assert.Equal(new[] { "SDNGamma" }, app.Queue);
@@ -26,10 +33,8 @@ namespace HardwareUtility.Tests
         public void EachDialogValidatesItsTypeAndLaterEditReplacesEarlier()
         {
             using (new Device(1, Device.CLE))
-            using (var app = new App())
+            using (var app = App.Found(Device.Mac1))
             {
-                app.Search();
-                app.WaitDevice(Device.Mac1);
                 app.Edit(Device.Mac1, "IP address:");
                 Assert.False(app.Type("10.99.0.300", false));
                 app.Edit(Device.Mac1, "Data port number:");
@@ -56,12 +61,8 @@ namespace HardwareUtility.Tests
         public void WriteOverUdpIsAppliedAndFoundAgain()
         {
             using (new Device(1, Device.CLE))
-            using (var app = new App())
+            using (var app = Renamed())
             {
-                app.Search();
-                app.WaitDevice(Device.Mac1);
-                app.Edit(Device.Mac1, "Hostname:");
-                Assert.True(app.Type("Gamma"));
                 app.Click("button4");
                 app.Confirm();
                 app.WaitLog("Written!");
@@ -96,12 +97,8 @@ namespace HardwareUtility.Tests
         public void CancelDropsQueueAndBringsDeviceBackUnchanged()
         {
             using (new Device(1, Device.CLE))
-            using (var app = new App())
+            using (var app = Renamed())
             {
-                app.Search();
-                app.WaitDevice(Device.Mac1);
-                app.Edit(Device.Mac1, "Hostname:");
-                Assert.True(app.Type("Gamma"));
                 app.Select(Device.Mac1);
                 app.Click("button5");
                 Assert.Contains("Hostname: Alpha", app.WaitDevice(Device.Mac1));
@@ -113,12 +110,8 @@ namespace HardwareUtility.Tests
         public void UnacknowledgedWriteTurnsNodeRedAndClearsQueue()
         {
             using (new Device(1, Device.CLE + " --mute SDN"))
-            using (var app = new App())
+            using (var app = Renamed())
             {
-                app.Search();
-                app.WaitDevice(Device.Mac1);
-                app.Edit(Device.Mac1, "Hostname:");
-                Assert.True(app.Type("Gamma"));
                 app.Click("button4");
                 app.Confirm();
                 App.WaitFor(() => app.Queue.Count == 0, 15, "queue cleared");
