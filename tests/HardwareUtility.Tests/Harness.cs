@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -215,6 +216,11 @@ namespace HardwareUtility.Tests
 
         public void Dispose()
         {
+            Ui(() =>
+            {
+                // A failed test may leave a dialog open.
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) f.DialogResult = DialogResult.Cancel;
+            });
             Ui(() => Form.Close());
         }
     }
@@ -235,18 +241,17 @@ namespace HardwareUtility.Tests
         {
             this.n = n;
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DeviceServer.exe");
-            p = Process.Start(new ProcessStartInfo("ip", string.Format("netns exec hu-dev{0} mono {1} {2}", n, exe, options))
+            p = Process.Start(new ProcessStartInfo("ip", string.Format("netns exec hu-dev{0} mono {1} {2}", n, exe, options)) { UseShellExecute = false });
+            // Ready once its data port takes connections.
+            App.WaitFor(() =>
             {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
-            string line;
-            do
-            {
-                line = p.StandardOutput.ReadLine();
-                Assert.NotNull(line);
-            } while (!line.EndsWith("ready"));
-            new Thread(() => { try { while (p.StandardOutput.ReadLine() != null) { } } catch { } }) { IsBackground = true }.Start();
+                try
+                {
+                    using (var c = new TcpClient()) c.Connect("10.99.0.1" + n, 1001);
+                    return true;
+                }
+                catch { return false; }
+            }, 30, "device server " + n);
         }
 
         public void Dispose()
@@ -255,6 +260,7 @@ namespace HardwareUtility.Tests
             {
                 p.Kill();
                 p.WaitForExit(5000);
+                p.Dispose();
             }
             catch { }
             // Written settings stay on the card; the next test starts from the test network's own.
@@ -263,7 +269,7 @@ namespace HardwareUtility.Tests
 
         internal static void Shell(string command)
         {
-            Process.Start(new ProcessStartInfo("bash", "-c \"" + command.Replace("\"", "\\\"") + "\"") { UseShellExecute = false }).WaitForExit();
+            using (var sh = Process.Start(new ProcessStartInfo("bash", "-c \"" + command.Replace("\"", "\\\"") + "\"") { UseShellExecute = false })) sh.WaitForExit();
         }
     }
 }
