@@ -198,7 +198,8 @@ namespace HardwareUtility.Tests
         }
 
         /// <summary>
-        /// Types text into the setting dialog; returns whether OK is enabled, and clicks it if so.
+        /// Types text into the setting dialog and returns whether OK is enabled; clicks OK when ok,
+        /// else cancels.
         /// </summary>
         internal bool Type(string text, bool ok = true)
         {
