@@ -270,11 +270,12 @@ namespace DeviceServer
                     while (buf.Count > 0)
                     {
                         byte[] reply = null;
-                        bool hub = buf[0] == 0;
+                        // Hub commands start with four zero bytes; an LBUS packet to address 0 has a
+                        // non-zero length byte after its first zero.
+                        if (buf.Count < 4 && buf.All(b => b == 0)) break;
+                        bool hub = buf.Take(4).All(b => b == 0);
                         if (hub)
                         {
-                            if (buf.Count < 4) break;
-                            if (buf[1] != 0 || buf[2] != 0 || buf[3] != 0) { buf.RemoveAt(0); continue; }
                             int end = 4;
                             while (end < buf.Count && !(end + 3 < buf.Count && buf[end] == 0 && buf[end + 1] == 0 && buf[end + 2] == 0 && buf[end + 3] == 0)) end++;
                             string c = Encoding.Default.GetString(buf.GetRange(4, end - 4).ToArray());
