@@ -128,9 +128,10 @@ namespace DeviceServer
                     case "GDH": return A(o["dhcp"]);
                     case "GPW": return A(o["password"]);
                     case "E":
+                        // The device restarts with the new settings and answers nothing.
                         Apply();
                         selected = false;
-                        return A("");
+                        return null;
                 }
                 if (c.StartsWith("S") && c.Length > 3 && (conn == null || conn.ValidIP))
                 {

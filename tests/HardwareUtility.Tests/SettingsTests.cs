@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -66,6 +67,9 @@ namespace HardwareUtility.Tests
                 app.Click("button4");
                 app.Confirm();
                 app.WaitLog("Written!");
+                // The device restarts on E and answers nothing; a late reply would log an error.
+                Thread.Sleep(1500);
+                Assert.DoesNotContain("Ошибка", app.Log);
                 App.WaitFor(() => app.Device(Device.Mac1) == null, 10, "node removed");
                 app.Search();
                 Assert.Contains("Hostname: Gamma", app.WaitDevice(Device.Mac1));
