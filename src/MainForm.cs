@@ -614,6 +614,7 @@ namespace HardwareUtility
                     }
                     Thread.Sleep(100);
                 }
+                tcp.Close();
                 return null;
             }
             catch(Exception e)
@@ -703,7 +704,7 @@ namespace HardwareUtility
                                     }
                                     else
                                     {
-                                        count = (int)list.Count;
+                                        count = (int)list.Count - i;
                                     }
                                 }
                             }
@@ -730,7 +731,7 @@ namespace HardwareUtility
                             {
                                 // The 4-byte prefix is dropped; the rest of the buffer is the
                                 // payload.
-                                ProcessTCP(list.Skip(4).ToArray(), TCPMessageType.OldHubResponse, sock);
+                                ProcessTCP(list.Skip(i + 4).ToArray(), TCPMessageType.OldHubResponse, sock);
                                 list.RemoveRange(0, i + count);
                                 i = 0;
                             }
@@ -808,7 +809,7 @@ namespace HardwareUtility
                                     if (pkt != null && CommonMethods.XorCSValid(pkt))
                                     {
                                         ProcessTCP(pkt, TCPMessageType.OldDeviceResponse, sock);
-                                        list.RemoveRange(0, i + count);
+                                        list.RemoveRange(0, i + pkt.Length);
                                         i = 0;
                                     }
                                 }
@@ -1786,7 +1787,7 @@ namespace HardwareUtility
                                                 Thread.Sleep(100);
                                             }
                                         }
-                                        if (pf != null)
+                                        if (sock == null || pf != null)
                                         {
                                             pf = null;
                                             Log("Тайм-аут при изменении адреса устройства", null);
@@ -2027,7 +2028,7 @@ namespace HardwareUtility
                                                 Thread.Sleep(100);
                                             }
                                         }
-                                        if (cf != null)
+                                        if (sock == null || cf != null)
                                         {
                                             cf = null;
                                             Log("Тайм-аут при поиске микрочипа", null);
@@ -2292,7 +2293,7 @@ namespace HardwareUtility
                         case 0x00:
                             if (count > 4)
                             {
-                                if (pd != null) pd(list.Skip(4).ToArray(), TCPMessageType.OldHubResponse, sock);
+                                if (pd != null) pd(list.Skip(i + 4).ToArray(), TCPMessageType.OldHubResponse, sock);
                                 list.RemoveRange(0, i + count <= list.Count ? i + count : list.Count);
                                 i = 0;
                             }
@@ -2504,6 +2505,7 @@ namespace HardwareUtility
                     if (!sock.Equals(state.Socket)) Log("Ошибка передачи объекта: сокет сессии не равен исходному", null);
                     return state.Socket;
                 }
+                sock.Close();
             }
             catch(Exception e)
             {

@@ -74,8 +74,7 @@ namespace HardwareUtility
                 {
                     if (active != value)
                     {
-                        active = value;
-                        SetActive(active);
+                        SetActive(value);
                     }
                 }
             }
@@ -193,6 +192,7 @@ namespace HardwareUtility
             }
             catch (Exception err)
             {
+                ((TCPPumpAsyncState)r.AsyncState).Socket.Close();
                 if (OnEvent != null)
                 {
                     try
@@ -256,6 +256,7 @@ namespace HardwareUtility
         }
         public void Dispose()
         {
+            Active = false;
             if (worktoken != null) worktoken.Dispose();
         }
     }

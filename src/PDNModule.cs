@@ -96,7 +96,7 @@ namespace HardwareUtility
                                 device.StartCapture();
                                 // Throws with the lock held; Active already reads true and the
                                 // devices added so far stay in caps.
-                                if (!device.Started) throw new InvalidOperationException();
+                                if (!device.Started) { device.Close(); throw new InvalidOperationException(); }
                                 caps.Add(device);
 
                                 // The name is the interface's friendly name, quoted.

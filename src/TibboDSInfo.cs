@@ -434,9 +434,9 @@ namespace HardwareUtility
             }
             if (devicesnode != null)
             {
-                // The old address is the suffix to look for; a new bus address therefore replaces
-                // its old line instead of adding a second one.
-                UpdateNodeChild(Properties.Resources.DeviceCaption, newaddr, null, null, devicesnode, oldaddr.ToString(), 5);
+                // The old address after its space is the suffix, so 1 does not match 11; a new bus
+                // address therefore replaces its old line instead of adding a second one.
+                UpdateNodeChild(Properties.Resources.DeviceCaption, newaddr, null, null, devicesnode, " " + oldaddr.ToString(), 5);
             }
         }
 

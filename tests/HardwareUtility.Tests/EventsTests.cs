@@ -1,5 +1,7 @@
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Windows.Forms;
 using Xunit;
 
@@ -18,6 +20,19 @@ namespace HardwareUtility.Tests
                 int first = log.IndexOf("Событие от 10.99.0.11: 10-F0"), second = log.IndexOf("Событие от 10.99.0.11: 05-FB");
                 Assert.True(first >= 0 && second > first && log.IndexOf("20-E0") > second, log);
             }
+        }
+
+        [Fact]
+        public void EventSinkHoldsThePortOnlyWhileListening()
+        {
+            var sink = new OldEventSink(null) { Address = IPAddress.Any, Port = 3183 };
+            sink.Active = true;
+            var other = new OldEventSink(null) { Address = IPAddress.Any, Port = 3183 };
+            Assert.ThrowsAny<SocketException>(() => other.Active = true);
+            Assert.False(other.Active);
+            sink.Dispose();
+            other.Active = true;
+            other.Dispose();
         }
 
         [Fact]

@@ -21,7 +21,7 @@ namespace HardwareUtility.Tests
         [Fact]
         public void ChangeDeviceAddressMovesTheDevice()
         {
-            using (new Device(1, Device.CLE))
+            using (var dev = new Device(1, Device.CLE))
             using (var app = App.Found(Device.Mac1))
             {
                 app.SetValue("OldDevAddrUpDown", 5);
@@ -34,6 +34,13 @@ namespace HardwareUtility.Tests
                 app.Click("FindDevBtn");
                 app.WaitLog("Найдено старое устройство типа 0x05 (0x00), прошивка 274");
                 Assert.Equal(7, app.Ui(() => app.Field<NumericUpDown>("OldDevAddrUpDown").Value));
+                // A data port that refuses the connection is no success.
+                app.WaitIdle();
+                dev.Dispose();
+                app.Click("ChgDevAddrBtn");
+                app.Confirm();
+                app.WaitLog("Тайм-аут при изменении адреса устройства");
+                Assert.DoesNotContain("Адрес устройства изменён", app.Log);
             }
         }
 
@@ -58,7 +65,7 @@ namespace HardwareUtility.Tests
         [Fact]
         public void ChangeChipAddressMovesTheChip()
         {
-            using (new Device(1, Device.CLE))
+            using (var dev = new Device(1, Device.CLE))
             using (var app = App.Found(Device.Mac1))
             {
                 app.SetValue("OldDevAddrUpDown", 5);
@@ -72,6 +79,12 @@ namespace HardwareUtility.Tests
                 app.Click("FindChipBtn");
                 app.WaitLog("Найден микрочип с паспортом 0x28", 60);
                 Assert.Equal(12, app.Ui(() => app.Field<NumericUpDown>("OldChipAddrUpDown").Value));
+                app.WaitIdle();
+                dev.Dispose();
+                app.Click("ChgChipAddrBtn");
+                app.Confirm();
+                app.WaitLog("Тайм-аут при поиске микрочипа");
+                Assert.DoesNotContain("Адрес микрочипа изменён", app.Log);
             }
         }
     }

@@ -34,6 +34,7 @@ namespace HardwareUtility.Tests
                 Action<byte[]> feed = bytes => { list.AddRange(bytes); app.Ui(() => split.Invoke(app.Form, new object[] { pd, list, null })); };
 
                 feed(new byte[] { 0, 0, 0, 0, 0x41 });
+                feed(new byte[] { 0x05, 0, 0, 0, 0, 0x41 });
                 feed(Sum0(0x43, 7, 0, 0, 0, 0, 0, 0x41, 0x02));
                 byte[] lbus = Sum0(0x41, 3, 0, 0x01, 0x12);
                 feed(lbus.Take(3).ToArray());
@@ -43,9 +44,17 @@ namespace HardwareUtility.Tests
                 feed(new byte[] { 0x06 });
                 Assert.Empty(list);
                 feed(new byte[] { 0x41, 3, 0, 0x01, 0x12, 0xaa });
-                Assert.Equal(new[] { "OldHubResponse 41", "HubResponse 41-02", "DeviceResponse 01-12",
+                Assert.Equal(new[] { "OldHubResponse 41", "OldHubResponse 41", "HubResponse 41-02", "DeviceResponse 01-12",
                     "OldDeviceResponse 01-12-00-05-00-16", "OldDeviceResponse 06" }, taken);
                 Assert.Equal(6, list.Count);
+
+                // The update connection's splitter, with a stray byte before an old hub reply.
+                typeof(MainForm).GetField("pt", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app.Form, pd);
+                MethodInfo launch = typeof(MainForm).GetMethod("LaunchProcessing", BindingFlags.NonPublic | BindingFlags.Instance);
+                var update = new List<byte> { 0x05, 0, 0, 0, 0, 0x41, 0x02 };
+                app.Ui(() => launch.Invoke(app.Form, new object[] { update, null }));
+                Assert.Equal("OldHubResponse 41-02", taken.Last());
+                Assert.Empty(update);
             }
         }
 
@@ -61,6 +70,17 @@ namespace HardwareUtility.Tests
             Assert.Contains("Run mode: NetLoader", ds.Node.Nodes.Cast<System.Windows.Forms.TreeNode>().Select(n => n.Text));
             Assert.Throws<ArgumentException>(() => ds.UpdateEcho(Encoding.Default.GetBytes("N0.36.119.3.1.2/1002")));
             Assert.Equal("0.36.119.3.1.2", TibboDSInfo.MacHexToDotDec(ds.MacAddress.ToString()));
+        }
+
+        [Fact]
+        public void DeviceLineIsRenamedByItsWholeAddress()
+        {
+            var ds = new TibboDSInfo(Encoding.Default.GetBytes("A0.36.119.3.1.2/1002/XUEIL/ES/Ivan/Alpha"), TransportMode.OutbandUDP);
+            ds.UpdateDeviceBusAddress(0, 11);
+            ds.UpdateDeviceBusAddress(0, 1);
+            ds.UpdateDeviceBusAddress(1, 2);
+            var devices = ds.Node.Nodes.Cast<System.Windows.Forms.TreeNode>().First(n => n.Tag.ToString() == "DevicesRootCaption");
+            Assert.Equal(new[] { "Device <no.{0}>: 11", "Device <no.{0}>: 2" }, devices.Nodes.Cast<System.Windows.Forms.TreeNode>().Select(n => n.Text));
         }
 
         [Fact]
