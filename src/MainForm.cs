@@ -89,11 +89,11 @@ namespace HardwareUtility
         private AutoResetEvent chipfindevent = new AutoResetEvent(true);
 
         private System.ComponentModel.IContainer components = null;
-        private Button button3;
+        private Button FindCLEBtn;
         private TreeView DeviceTree;
         private ImageList DevTreeImageList;
-        private Button button4;
-        private Button button5;
+        private Button WriteCLEBtn;
+        private Button ResetCLEBtn;
         private CheckBox PassiveSearchCheckBox;
         private NumericUpDown OldDevAddrUpDown;
         private NumericUpDown NewDevAddrUpDown;
@@ -127,7 +127,7 @@ namespace HardwareUtility
             timeout = (int)TimeoutUpDown.Value * 10;
             try
             {
-                // If any step below throws, button3 stays disabled, because the broadcast search
+                // If any step below throws, FindCLEBtn stays disabled, because the broadcast search
                 // cannot work without the capture module.
                 NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(this.OnNetworkChange);
                 m = new PDNModule(this.Log);
@@ -139,7 +139,7 @@ namespace HardwareUtility
                 es.Address = IPAddress.Any;
                 es.Port = 3182;
                 es.Active = true;
-                this.button3.Enabled = true;
+                this.FindCLEBtn.Enabled = true;
             }
             catch(Exception e)
             {
@@ -461,8 +461,8 @@ namespace HardwareUtility
                     {
                         probing.UpdateVersion(data);
                         probing.IPAvailable = NoYesStatus.Yes;
-                        button4.Enabled = true;
-                        button5.Enabled = true;
+                        WriteCLEBtn.Enabled = true;
+                        ResetCLEBtn.Enabled = true;
                     }, null);
                     Interlocked.Exchange(ref probing, null);
                     Interlocked.Exchange(ref pp, null);
@@ -1167,7 +1167,7 @@ namespace HardwareUtility
             catch(Exception e) { Log("Ошибка BroadcastPasswordChain()", e); }
         }
 
-        private void button3_Click(object sender, EventArgs e)
+        private void FindCLEBtn_Click(object sender, EventArgs e)
         {
             LogTextBox.ResetText();
             UDPScan();
@@ -1191,7 +1191,7 @@ namespace HardwareUtility
                     searchtoken = new CancellationTokenSource();
                     uicontext.Send((object a) =>
                     {
-                        button3.Enabled = false;
+                        FindCLEBtn.Enabled = false;
                         if (mac == null)
                         {
                             DeviceTree.Nodes.Clear();
@@ -1266,9 +1266,9 @@ namespace HardwareUtility
                         {
                             this.UseWaitCursor = false;
                             Cursor = Cursors.Default;
-                            button3.Enabled = true;
-                            button4.Enabled = true;
-                            button5.Enabled = true;
+                            FindCLEBtn.Enabled = true;
+                            WriteCLEBtn.Enabled = true;
+                            ResetCLEBtn.Enabled = true;
                         }, null);
                     }
                     catch (Exception e)
@@ -1278,7 +1278,7 @@ namespace HardwareUtility
                         {
                             this.UseWaitCursor = false;
                             Cursor = Cursors.Default;
-                            button3.Enabled = true;
+                            FindCLEBtn.Enabled = true;
                         }, null);
                     }
                 } catch(Exception e) { Log("Неожиданная ошибка UDPScan()", e); }
@@ -1401,7 +1401,7 @@ namespace HardwareUtility
             catch { return false; }
         }
 
-        private void button4_Click(object sender, EventArgs e)
+        private void WriteCLEBtn_Click(object sender, EventArgs e)
         {
             if (AskConfirmation())
             {
@@ -1569,7 +1569,7 @@ namespace HardwareUtility
             } catch(Exception e) { Log("Ошибка WriteDSTCPNext", e); }
         }
 
-        private void button5_Click(object sender, EventArgs e)
+        private void ResetCLEBtn_Click(object sender, EventArgs e)
         {
             ResetDSData();
         }
@@ -2632,11 +2632,11 @@ namespace HardwareUtility
         {
             this.components = new System.ComponentModel.Container();
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(MainForm));
-            this.button3 = new Button();
+            this.FindCLEBtn = new Button();
             this.DeviceTree = new TreeView();
             this.DevTreeImageList = new ImageList(this.components);
-            this.button4 = new Button();
-            this.button5 = new Button();
+            this.WriteCLEBtn = new Button();
+            this.ResetCLEBtn = new Button();
             this.PassiveSearchCheckBox = new CheckBox();
             this.OldDevAddrUpDown = new NumericUpDown();
             this.NewDevAddrUpDown = new NumericUpDown();
@@ -2666,16 +2666,16 @@ namespace HardwareUtility
             ((System.ComponentModel.ISupportInitialize)(this.ProbePortUpDown)).BeginInit();
             this.SuspendLayout();
             // 
-            // button3
+            // FindCLEBtn
             // 
-            this.button3.Enabled = false;
-            this.button3.Location = new Point(12, 41);
-            this.button3.Name = "button3";
-            this.button3.Size = new Size(113, 23);
-            this.button3.TabIndex = 4;
-            this.button3.Text = "Найти CLE";
-            this.button3.UseVisualStyleBackColor = true;
-            this.button3.Click += new EventHandler(this.button3_Click);
+            this.FindCLEBtn.Enabled = false;
+            this.FindCLEBtn.Location = new Point(12, 41);
+            this.FindCLEBtn.Name = "FindCLEBtn";
+            this.FindCLEBtn.Size = new Size(113, 23);
+            this.FindCLEBtn.TabIndex = 4;
+            this.FindCLEBtn.Text = "Найти CLE";
+            this.FindCLEBtn.UseVisualStyleBackColor = true;
+            this.FindCLEBtn.Click += new EventHandler(this.FindCLEBtn_Click);
             // 
             // DeviceTree
             // 
@@ -2703,27 +2703,27 @@ namespace HardwareUtility
             this.DevTreeImageList.Images.SetKeyName(5, "DSGreen.png");
             this.DevTreeImageList.Images.SetKeyName(6, "DS.png");
             // 
-            // button4
+            // WriteCLEBtn
             // 
-            this.button4.Enabled = false;
-            this.button4.Location = new Point(12, 119);
-            this.button4.Name = "button4";
-            this.button4.Size = new Size(113, 23);
-            this.button4.TabIndex = 6;
-            this.button4.Text = "Запись CLE";
-            this.button4.UseVisualStyleBackColor = true;
-            this.button4.Click += new EventHandler(this.button4_Click);
+            this.WriteCLEBtn.Enabled = false;
+            this.WriteCLEBtn.Location = new Point(12, 119);
+            this.WriteCLEBtn.Name = "WriteCLEBtn";
+            this.WriteCLEBtn.Size = new Size(113, 23);
+            this.WriteCLEBtn.TabIndex = 6;
+            this.WriteCLEBtn.Text = "Запись CLE";
+            this.WriteCLEBtn.UseVisualStyleBackColor = true;
+            this.WriteCLEBtn.Click += new EventHandler(this.WriteCLEBtn_Click);
             // 
-            // button5
+            // ResetCLEBtn
             // 
-            this.button5.Enabled = false;
-            this.button5.Location = new Point(12, 148);
-            this.button5.Name = "button5";
-            this.button5.Size = new Size(113, 23);
-            this.button5.TabIndex = 7;
-            this.button5.Text = "Отмена";
-            this.button5.UseVisualStyleBackColor = true;
-            this.button5.Click += new EventHandler(this.button5_Click);
+            this.ResetCLEBtn.Enabled = false;
+            this.ResetCLEBtn.Location = new Point(12, 148);
+            this.ResetCLEBtn.Name = "ResetCLEBtn";
+            this.ResetCLEBtn.Size = new Size(113, 23);
+            this.ResetCLEBtn.TabIndex = 7;
+            this.ResetCLEBtn.Text = "Отмена";
+            this.ResetCLEBtn.UseVisualStyleBackColor = true;
+            this.ResetCLEBtn.Click += new EventHandler(this.ResetCLEBtn_Click);
             // 
             // PassiveSearchCheckBox
             // 
@@ -2932,9 +2932,9 @@ namespace HardwareUtility
             this.Controls.Add(this.OldDevAddrUpDown);
             this.Controls.Add(this.DeviceTree);
             this.Controls.Add(this.PassiveSearchCheckBox);
-            this.Controls.Add(this.button5);
-            this.Controls.Add(this.button4);
-            this.Controls.Add(this.button3);
+            this.Controls.Add(this.ResetCLEBtn);
+            this.Controls.Add(this.WriteCLEBtn);
+            this.Controls.Add(this.FindCLEBtn);
             this.Controls.Add(this.LogTextBox);
             this.FormBorderStyle = FormBorderStyle.FixedSingle;
             this.Icon = ((Icon)(resources.GetObject("$this.Icon")));

@@ -174,9 +174,9 @@ namespace HardwareUtility.Tests
 
         internal void Search()
         {
-            Click("button3");
+            Click("FindCLEBtn");
             Thread.Sleep(500);
-            WaitFor(() => Ui(() => Field<Button>("button3").Enabled), 60, "search end");
+            WaitFor(() => Ui(() => Field<Button>("FindCLEBtn").Enabled), 60, "search end");
         }
 
         /// <summary>

@@ -13,7 +13,7 @@ namespace HardwareUtility.Tests
             using (var app = new App())
             {
                 app.WaitLog("Сетевой интерфейс 'pc0' (02:00:00:00:00:01) доступен");
-                Assert.True(app.Ui(() => app.Field<Button>("button3").Enabled));
+                Assert.True(app.Ui(() => app.Field<Button>("FindCLEBtn").Enabled));
                 using (var c = new TcpClient("127.0.0.1", 3182)) Assert.True(c.Connected);
             }
         }

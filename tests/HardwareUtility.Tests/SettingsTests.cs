@@ -64,7 +64,7 @@ namespace HardwareUtility.Tests
             using (new Device(1, Device.CLE))
             using (var app = Renamed())
             {
-                app.Click("button4");
+                app.Click("WriteCLEBtn");
                 app.Confirm();
                 app.WaitLog("Written!");
                 // The device restarts on E and answers nothing; a late reply would log an error.
@@ -87,7 +87,7 @@ namespace HardwareUtility.Tests
                 app.WaitDevice(Device.Mac2);
                 app.Edit(Device.Mac2, "Netmask:");
                 Assert.True(app.Type("255.255.0.0"));
-                app.Click("button4");
+                app.Click("WriteCLEBtn");
                 app.Confirm();
                 app.WaitLog("Written!");
                 App.WaitFor(() => app.Device(Device.Mac2) == null, 10, "node removed");
@@ -104,7 +104,7 @@ namespace HardwareUtility.Tests
             using (var app = Renamed())
             {
                 app.Select(Device.Mac1);
-                app.Click("button5");
+                app.Click("ResetCLEBtn");
                 Assert.Contains("Hostname: Alpha", app.WaitDevice(Device.Mac1));
                 Assert.Empty(app.Queue);
             }
@@ -116,7 +116,7 @@ namespace HardwareUtility.Tests
             using (new Device(1, Device.CLE + " --mute SDN"))
             using (var app = Renamed())
             {
-                app.Click("button4");
+                app.Click("WriteCLEBtn");
                 app.Confirm();
                 App.WaitFor(() => app.Queue.Count == 0, 15, "queue cleared");
                 Assert.Equal(3, app.Ui(() => app.Node(Device.Mac1).ImageIndex));
