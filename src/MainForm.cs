@@ -36,7 +36,7 @@ namespace HardwareUtility
         private ProcessTcpMessageDelegate pp;
         private ProcessTcpMessageDelegate pw;
         private ProcessTcpMessageDelegate cf;
-        private PDNModule m;
+        private PDNModule pdn;
         private OldEventSink es;
         private CancellationTokenSource searchtoken;
         private CancellationTokenSource netchangetoken;
@@ -130,10 +130,10 @@ namespace HardwareUtility
                 // If any step below throws, FindCLEBtn stays disabled, because the broadcast search
                 // cannot work without the capture module.
                 NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(this.OnNetworkChange);
-                m = new PDNModule(this.Log);
-                m.OnGARP += new PDNModule.OnGARPEvent(ProcessARP);
-                m.OnUDP += new PDNModule.OnUDPEvent(ProcessUDP);
-                m.Active = true;
+                pdn = new PDNModule(this.Log);
+                pdn.OnGARP += new PDNModule.OnGARPEvent(ProcessARP);
+                pdn.OnUDP += new PDNModule.OnUDPEvent(ProcessUDP);
+                pdn.Active = true;
                 es = new OldEventSink(Log);
                 es.OnEvent += new OldEventSinkDelegate(ProcessOldEvent);
                 es.Address = IPAddress.Any;
@@ -181,9 +181,9 @@ namespace HardwareUtility
                 if (searchtoken != null) searchtoken.Cancel();
                 if (netchangetoken != null) netchangetoken.Cancel();
                 if (writetoken != null) writetoken.Cancel();
-                m.Active = false;
-                m.OnGARP -= new PDNModule.OnGARPEvent(ProcessARP);
-                m.OnUDP -= new PDNModule.OnUDPEvent(ProcessUDP);
+                pdn.Active = false;
+                pdn.OnGARP -= new PDNModule.OnGARPEvent(ProcessARP);
+                pdn.OnUDP -= new PDNModule.OnUDPEvent(ProcessUDP);
                 NetworkChange.NetworkAddressChanged -= new NetworkAddressChangedEventHandler(this.OnNetworkChange);
                 es.Active = false;
             }
@@ -1018,7 +1018,7 @@ namespace HardwareUtility
                     Interlocked.Exchange(ref udc, 0);
                     Blink(2, 6);
                     pu = BroadcastLoginChain;
-                    m.TibboBroadcast(Encoding.Default.GetBytes("L"));
+                    pdn.TibboBroadcast(Encoding.Default.GetBytes("L"));
                 }
             }
             catch(Exception e) { Log("Ошибка BroadcastSelectChain()", e); }
@@ -1035,7 +1035,7 @@ namespace HardwareUtility
                     Interlocked.Exchange(ref udc, 0);
                     Blink(2, 6);
                     pu = BroadcastIPChain;
-                    m.TibboBroadcast(Encoding.Default.GetBytes("GIP"));
+                    pdn.TibboBroadcast(Encoding.Default.GetBytes("GIP"));
                 }
             }
             catch(Exception e) { Log("Ошибка BroadcastLoginChain()", e); }
@@ -1060,7 +1060,7 @@ namespace HardwareUtility
                         catch (Exception e) { Log("Ошибка BroadcastIPChain(), обновление IP", e); }
                     }, null);
                     pu = BroadcastNetmaskChain;
-                    m.TibboBroadcast(Encoding.Default.GetBytes("GNM"));
+                    pdn.TibboBroadcast(Encoding.Default.GetBytes("GNM"));
                 }
             }
             catch(Exception e) { Log("Ошибка BroadcastIPChain()", e); }
@@ -1085,7 +1085,7 @@ namespace HardwareUtility
                         catch (Exception e) { Log("Ошибка BroadcastNetmaskChain(), обновление маски", e); }
                     }, null);
                     pu = BroadcastGatewayChain;
-                    m.TibboBroadcast(Encoding.Default.GetBytes("GGI"));
+                    pdn.TibboBroadcast(Encoding.Default.GetBytes("GGI"));
                 }
             }
             catch(Exception e) { Log("Ошибка BroadcastNetmaskChain()", e); }
@@ -1110,7 +1110,7 @@ namespace HardwareUtility
                         catch (Exception e) { Log("Ошибка BroadcastGatewayChain(), обновление шлюза", e); }
                     }, null);
                     pu = BroadcastDHCPChain;
-                    m.TibboBroadcast(Encoding.Default.GetBytes("GDH"));
+                    pdn.TibboBroadcast(Encoding.Default.GetBytes("GDH"));
                 }
             }
             catch(Exception e) { Log("Ошибка BroadcastGatewayChain()", e); }
@@ -1136,7 +1136,7 @@ namespace HardwareUtility
                         catch (Exception e) { Log("Ошибка BroadcastDHCPChain(), обновление DHCP", e); }
                     }, null);
                     pu = BroadcastPasswordChain;
-                    m.TibboBroadcast(Encoding.Default.GetBytes("GPW"));
+                    pdn.TibboBroadcast(Encoding.Default.GetBytes("GPW"));
                 }
             }
             catch(Exception e) { Log("Ошибка BroadcastDHCPChain()", e); }
@@ -1161,7 +1161,7 @@ namespace HardwareUtility
                         catch (Exception e) { Log("Ошибка BroadcastPasswordChain(), обновление пароля", e); }
                     }, null);
                     pu = BroadcastUpdateDSChain;
-                    m.TibboBroadcast(Encoding.Default.GetBytes("X"));
+                    pdn.TibboBroadcast(Encoding.Default.GetBytes("X"));
                 }
             }
             catch(Exception e) { Log("Ошибка BroadcastPasswordChain()", e); }
@@ -1204,7 +1204,7 @@ namespace HardwareUtility
                     if (mac == null) mac = CommonConstants.BroadcastMAC;
                     try
                     {
-                        m.TibboBroadcast(Encoding.Default.GetBytes("X"), mac);
+                        pdn.TibboBroadcast(Encoding.Default.GetBytes("X"), mac);
                     } catch(Exception e) { Log("Ошибка UDPScan(), отправка запроса эхо", e); }
                     for (int i = 0; i < timeout; i++)
                     {
@@ -1232,7 +1232,7 @@ namespace HardwareUtility
                                     } catch (Exception e) { Log("Ошибка UDPScan(), установка значка 6", e); }
                                 }, null);
                                 pu = BroadcastSelectChain;
-                                m.TibboBroadcast(Encoding.Default.GetBytes("W" + TibboDSInfo.MacHexToDotDec(updating.MacAddress.ToString())));
+                                pdn.TibboBroadcast(Encoding.Default.GetBytes("W" + TibboDSInfo.MacHexToDotDec(updating.MacAddress.ToString())));
                                 // The update handlers reset udc on each reply and set it to
                                 // timeout - 1 when they end. So this wait lasts as long as the
                                 // device keeps answering.
@@ -1453,7 +1453,7 @@ namespace HardwareUtility
                             if (writing.TransportMode == TransportMode.OutbandUDP)
                             {
                                 pu = WriteDSNext;
-                                m.TibboBroadcast(Encoding.Default.GetBytes(dswritedata[0]));
+                                pdn.TibboBroadcast(Encoding.Default.GetBytes(dswritedata[0]));
                             }
                             else
                             {
@@ -1517,7 +1517,7 @@ namespace HardwareUtility
                 if (udp.PayloadData.Length == 1 && udp.PayloadData[0] == 0x41)
                 {
                     Interlocked.Exchange(ref wdc, 0);
-                    m.TibboBroadcast(Encoding.Default.GetBytes(dswritedata[writedsindex]));
+                    pdn.TibboBroadcast(Encoding.Default.GetBytes(dswritedata[writedsindex]));
                     if (writedsindex < dswritedata.Count - 1)
                     {
                         writedsindex++;
@@ -1662,7 +1662,7 @@ namespace HardwareUtility
                             if (!netchangetoken.IsCancellationRequested)
                             {
                                 CancelUpdate();
-                                m.Active = false;
+                                pdn.Active = false;
                                 dses.Clear();
                                 uicontext.Send((object a) =>
                                 {
@@ -1670,7 +1670,7 @@ namespace HardwareUtility
                                     LogTextBox.ResetText();
                                 }, null);
                                 Thread.Sleep(1000);
-                                m.Active = true;
+                                pdn.Active = true;
                                 uicontext.Send((object a) =>
                                 {
                                     netchanging = false;
@@ -2344,9 +2344,9 @@ namespace HardwareUtility
                             {
                                 // Same zero-sum check as above; the frame is only removed, never
                                 // passed on.
-                                byte nak = 0;
-                                foreach (byte item in pkt) nak += item;
-                                if (nak == 0)
+                                byte sum = 0;
+                                foreach (byte item in pkt) sum += item;
+                                if (sum == 0)
                                 {
                                     list.RemoveRange(0, i + count);
                                     i = 0;
@@ -2607,7 +2607,7 @@ namespace HardwareUtility
         }
         /// <summary>
         /// Also releases the wait handles and tokens that are not form components. es is disposed
-        /// here, and m is only stopped on close.
+        /// here, and pdn is only stopped on close.
         /// </summary>
         protected override void Dispose(bool disposing)
         {

@@ -31,7 +31,7 @@ namespace HardwareUtility
             }
         }
 
-        private TcpListener l;
+        private TcpListener listener;
         private CancellationTokenSource worktoken;
         private IPAddress address;
         public IPAddress Address
@@ -88,16 +88,16 @@ namespace HardwareUtility
                 // A new token per activation, so pumps from an earlier session see their old token
                 // cancelled and close.
                 worktoken = new CancellationTokenSource();
-                l = new TcpListener(address, port);
-                l.Start();                
-                l.BeginAcceptSocket(new AsyncCallback(AcceptCallback), null);
+                listener = new TcpListener(address, port);
+                listener.Start();                
+                listener.BeginAcceptSocket(new AsyncCallback(AcceptCallback), null);
             }
             else
             {
                 if (worktoken != null) worktoken.Cancel();
                 // Stopping the listener completes any pending accept with an exception, which
                 // AcceptCallback reports through OnEvent(null, err).
-                l.Stop();
+                listener.Stop();
             }
             active = a;
         }
@@ -106,10 +106,10 @@ namespace HardwareUtility
             Socket s = null;
             try
             {
-                s = l.EndAcceptSocket(r);
+                s = listener.EndAcceptSocket(r);
                 // Re-arm before handling this connection, so other clients can be accepted while
                 // it is pumped.
-                l.BeginAcceptSocket(new AsyncCallback(AcceptCallback), null);
+                listener.BeginAcceptSocket(new AsyncCallback(AcceptCallback), null);
             }
             catch (Exception err)
             {

@@ -69,7 +69,7 @@ namespace HardwareUtility
             {
                 // libpcap also lists pseudo devices with no MAC (any, nflog, bluetooth), which are
                 // no cards and may not open.
-                var dd = CaptureDeviceList.Instance.OfType<WinPcapDevice>().Where(d => d.MacAddress != null);
+                var devices = CaptureDeviceList.Instance.OfType<WinPcapDevice>().Where(d => d.MacAddress != null);
                 // Random starting IP identification, so each session starts at an unpredictable
                 // value.
                 ipid = (ushort)rnd.Next(65535);
@@ -79,7 +79,7 @@ namespace HardwareUtility
                         && (ii.Supports(NetworkInterfaceComponent.IPv4)
                         && (ii.NetworkInterfaceType != NetworkInterfaceType.Loopback)))
                     {
-                        foreach (WinPcapDevice device in dd)
+                        foreach (WinPcapDevice device in devices)
                         {
                             // Each device is opened for every matching interface; the device whose
                             // MAC matches is kept, and the others are closed unless they are

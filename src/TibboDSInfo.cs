@@ -472,22 +472,22 @@ namespace HardwareUtility
                 }
                 else
                 {
-                    int popcode = -1;
+                    int afterindex = -1;
                     if (pp != String.Empty)
                     {
                         foreach (TreeNode n in parentnode.Nodes)
                         {
                             if (n.Text.StartsWith(pp))
                             {
-                                popcode = n.Index;
+                                afterindex = n.Index;
                                 break;
                             }
                         }
                     }
                     replace = new TreeNode(txt, ii, ii);
                     replace.Tag = GetResxNameByValue(p);
-                    // popcode stays -1 when no sibling matches, so the insert index becomes 0.
-                    parentnode.Nodes.Insert(popcode + 1, replace);
+                    // afterindex stays -1 when no sibling matches, so the insert index becomes 0.
+                    parentnode.Nodes.Insert(afterindex + 1, replace);
                 }
             }
             else
