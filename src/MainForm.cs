@@ -236,7 +236,7 @@ namespace HardwareUtility
                 {
                     Interlocked.Exchange(ref pcc, 0);
                     Interlocked.Exchange(ref pp, new ProcessTcpMessageDelegate(ProbeEchoChain));
-                    int i = sock.Send(Encoding.Default.GetBytes("\0\0\0\0X"));
+                    sock.Send(Encoding.Default.GetBytes("\0\0\0\0X"));
                     // pcc is zeroed by every valid reply, so the total wait can be many times
                     // timeout while the device keeps answering. Only a silent interval of timeout
                     // ticks ends it.
@@ -303,10 +303,9 @@ namespace HardwareUtility
                         // step must set it before the next command is sent.
                         Interlocked.Exchange(ref probing, ds);
                         ds.Node.ImageIndex = ds.Node.SelectedImageIndex = 5;
-                        TreeNode node = ds.Node;
-                        uicontext.Send((object a) => DeviceTree.Nodes.Add(node), null);
+                        uicontext.Send((object a) => DeviceTree.Nodes.Add(ds.Node), null);
                         Interlocked.Exchange(ref pp, new ProcessTcpMessageDelegate(ProbeStatusChain));
-                        int i = s.Send(Encoding.Default.GetBytes("\0\0\0\0GST"));
+                        s.Send(Encoding.Default.GetBytes("\0\0\0\0GST"));
                     }
                 }
             }
@@ -325,7 +324,7 @@ namespace HardwareUtility
                     Interlocked.Exchange(ref pcc, 0);
                     uicontext.Send((object a) => probing.UpdateHubType(data, type), null);
                     Interlocked.Exchange(ref pp, new ProcessTcpMessageDelegate(ProbeSetValidIPChain));
-                    int i = s.Send(Encoding.Default.GetBytes("\0\0\0\0SVI"));
+                    s.Send(Encoding.Default.GetBytes("\0\0\0\0SVI"));
                 }
             }
             catch(Exception e) { Log("Ошибка ProbeStatusChain()", e); }
@@ -339,7 +338,7 @@ namespace HardwareUtility
                 {
                     Interlocked.Exchange(ref pcc, 0);
                     Interlocked.Exchange(ref pp, new ProcessTcpMessageDelegate(ProbeIPChain));
-                    int i = s.Send(Encoding.Default.GetBytes("\0\0\0\0GIP"));
+                    s.Send(Encoding.Default.GetBytes("\0\0\0\0GIP"));
                 }
             }
             catch(Exception e) { Log("Ошибка ProbeSetValidIPChain()", e); }
@@ -354,7 +353,7 @@ namespace HardwareUtility
                     Interlocked.Exchange(ref pcc, 0);
                     uicontext.Send((object a) => probing.UpdateIP(data), null);
                     Interlocked.Exchange(ref pp, new ProcessTcpMessageDelegate(ProbeNetmaskChain));
-                    int i = s.Send(Encoding.Default.GetBytes("\0\0\0\0GNM"));
+                    s.Send(Encoding.Default.GetBytes("\0\0\0\0GNM"));
                 }
             }
             catch (Exception e) { Log("Ошибка ProbeIPChain()", e); }
@@ -369,7 +368,7 @@ namespace HardwareUtility
                     Interlocked.Exchange(ref pcc, 0);
                     uicontext.Send((object a) => probing.UpdateNM(data), null);
                     Interlocked.Exchange(ref pp, new ProcessTcpMessageDelegate(ProbeGatewayChain));
-                    int i = s.Send(Encoding.Default.GetBytes("\0\0\0\0GGI"));
+                    s.Send(Encoding.Default.GetBytes("\0\0\0\0GGI"));
                 }
             }
             catch(Exception e) { Log("Ошибка ProbeNetmaskChain()", e); }
@@ -384,7 +383,7 @@ namespace HardwareUtility
                     Interlocked.Exchange(ref pcc, 0);
                     uicontext.Send((object a) => probing.UpdateGI(data), null);
                     Interlocked.Exchange(ref pp, new ProcessTcpMessageDelegate(ProbeDHCPChain));
-                    int i = s.Send(Encoding.Default.GetBytes("\0\0\0\0GDH"));
+                    s.Send(Encoding.Default.GetBytes("\0\0\0\0GDH"));
                 }
             }
             catch(Exception e) { Log("Ошибка ProbeGatewayChain()", e); }
@@ -399,7 +398,7 @@ namespace HardwareUtility
                     Interlocked.Exchange(ref pcc, 0);
                     uicontext.Send((object a) => probing.UpdateDH(data), null);
                     Interlocked.Exchange(ref pp, new ProcessTcpMessageDelegate(ProbePasswordChain));
-                    int i = s.Send(Encoding.Default.GetBytes("\0\0\0\0GPW"));
+                    s.Send(Encoding.Default.GetBytes("\0\0\0\0GPW"));
                 }
             }
             catch(Exception e) { Log("Ошибка ProbeDHCPChain()", e); }
@@ -422,7 +421,7 @@ namespace HardwareUtility
                     uicontext.Send((object a) => probing.UpdateIPAvailable(reply), null);
                     Interlocked.Exchange(ref pcc, 0);
                     Interlocked.Exchange(ref pp, new ProcessTcpMessageDelegate(ProbeUpdateDSChain));
-                    int i = s.Send(Encoding.Default.GetBytes("\0\0\0\0X"));
+                    s.Send(Encoding.Default.GetBytes("\0\0\0\0X"));
                 }
             }
             catch(Exception e) { Log("Ошибка ProbePasswordChain()", e); }
@@ -440,7 +439,7 @@ namespace HardwareUtility
                     uicontext.Send((object a) => probing.UpdateIPAvailable(reply), null);
                     Interlocked.Exchange(ref pcc, 0);
                     Interlocked.Exchange(ref pp, new ProcessTcpMessageDelegate(ProbeVersionChain));
-                    int i = s.Send(Encoding.Default.GetBytes("\0\0\0\0V"));
+                    s.Send(Encoding.Default.GetBytes("\0\0\0\0V"));
                 }
             }
             catch(Exception e) { Log("Ошибка ProbeUpdateDSChain()", e); }
@@ -518,8 +517,7 @@ namespace HardwareUtility
                 TibboDSInfo newds = new TibboDSInfo(udp.PayloadData, TransportMode.OutbandUDP);
                 newds.UpdateExcessPackets(dropped);
                 dses.Add(newds);
-                TreeNode node = newds.Node;
-                uicontext.Send((object a) => DeviceTree.Nodes.Add(node), null);
+                uicontext.Send((object a) => DeviceTree.Nodes.Add(newds.Node), null);
             }
             catch (Exception e) { Log("Ошибка AddDS()", e); }
             adddsevent.Set();
@@ -700,11 +698,11 @@ namespace HardwareUtility
                                     int npkt = CommonMethods.ArrayIndexOf(list.Skip(i + 4).ToArray(), CommonConstants.OldHubResPref);
                                     if (npkt != -1 && npkt != i)
                                     {
-                                        count = (int)npkt;
+                                        count = npkt;
                                     }
                                     else
                                     {
-                                        count = (int)list.Count - i;
+                                        count = list.Count - i;
                                     }
                                 }
                             }
@@ -912,25 +910,24 @@ namespace HardwareUtility
                 {
                     sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     DateTime n = DateTime.Now;
-                    sock.Connect(ds.IPAddress, (int)ds.Port);
+                    sock.Connect(ds.IPAddress, ds.Port);
                     int lat = (int)DateTime.Now.Subtract(n).TotalMilliseconds;
                     if (lat < 1000) lat = 1000;
                     sock.SendTimeout = sock.ReceiveTimeout = lat * 3;
                     byte[] buf = new byte[65535];
-                    int c = 0;
-                    while (sock.Available > 0) c = sock.Receive(buf);
-                    int i = sock.Send(Encoding.Default.GetBytes("\0\0\0\0GST"));
-                    c = sock.Receive(buf);
-                    while (sock.Available > 0) c = sock.Receive(buf);
-                    i = sock.Send(Encoding.Default.GetBytes("\0\0\0\0SVI"));
-                    c = sock.Receive(buf);
-                    while (sock.Available > 0) c = sock.Receive(buf);
-                    i = sock.Send(Encoding.Default.GetBytes("\0\0\0\0MSC"));
-                    c = sock.Receive(buf);
-                    while (sock.Available > 0) c = sock.Receive(buf);
+                    while (sock.Available > 0) sock.Receive(buf);
+                    sock.Send(Encoding.Default.GetBytes("\0\0\0\0GST"));
+                    sock.Receive(buf);
+                    while (sock.Available > 0) sock.Receive(buf);
+                    sock.Send(Encoding.Default.GetBytes("\0\0\0\0SVI"));
+                    sock.Receive(buf);
+                    while (sock.Available > 0) sock.Receive(buf);
+                    sock.Send(Encoding.Default.GetBytes("\0\0\0\0MSC"));
+                    sock.Receive(buf);
+                    while (sock.Available > 0) sock.Receive(buf);
                     byte[] pkt = CommonMethods.MakeLBusPacket(new byte[] { oldaddr, 0x05, 0xfd, 0x00, newaddr });
-                    i = sock.Send(pkt);
-                    c = sock.Receive(buf);
+                    sock.Send(pkt);
+                    sock.Receive(buf);
                     // Only the first byte of the last reply decides success; 0x41 updates the
                     // stored bus address.
                     if (buf[0] == 0x41)
@@ -1463,7 +1460,7 @@ namespace HardwareUtility
                                 {
                                     dswritedata.RemoveRange(0, 2);
                                     dswritedata.Insert(0, "SVI");
-                                    int i = sock.Send(Encoding.Default.GetBytes("\0\0\0\0" + dswritedata[0]));
+                                    sock.Send(Encoding.Default.GetBytes("\0\0\0\0" + dswritedata[0]));
                                 }
                             }
                             new Thread(() =>
@@ -1546,7 +1543,7 @@ namespace HardwareUtility
                 {
                     Interlocked.Exchange(ref wdc, 0);
                     {
-                        int i = s.Send(Encoding.Default.GetBytes("\0\0\0\0" + dswritedata[writedsindex]));
+                        s.Send(Encoding.Default.GetBytes("\0\0\0\0" + dswritedata[writedsindex]));
                         if (writedsindex < dswritedata.Count - 1)
                         {
                             writedsindex++;
@@ -1776,7 +1773,7 @@ namespace HardwareUtility
                                             Log("Сокет подключён", null);
                                             Interlocked.Exchange(ref fcc, 0);
                                             pf = FindDeviceSetValidIPChain;
-                                            int i = sock.Send(Encoding.Default.GetBytes("\0\0\0\0SVI"));
+                                            sock.Send(Encoding.Default.GetBytes("\0\0\0\0SVI"));
                                             while (!fcc.Equals(timeout))
                                             {
                                                 if (cts.IsCancellationRequested || !devsearch)
@@ -2017,7 +2014,7 @@ namespace HardwareUtility
                                             Log("Сокет подключён", null);
                                             Interlocked.Exchange(ref fcc, 0);
                                             cf = FindChipSetValidIPChain;
-                                            int i = sock.Send(Encoding.Default.GetBytes("\0\0\0\0SVI"));
+                                            sock.Send(Encoding.Default.GetBytes("\0\0\0\0SVI"));
                                             while (!fcc.Equals(timeout))
                                             {
                                                 if (cts.IsCancellationRequested || !chipsearch)
@@ -2263,11 +2260,11 @@ namespace HardwareUtility
                                     int npkt = CommonMethods.ArrayIndexOf(list.Skip(i + 4).ToArray(), CommonConstants.OldHubResPref);
                                     if (npkt != -1 && npkt != i)
                                     {
-                                        count = (int)npkt;
+                                        count = npkt;
                                     }
                                     else
                                     {
-                                        count = (int)list.Count;
+                                        count = list.Count;
                                     }
                                 }
                             } catch(Exception e) { Log("Ошибка FindDevice(), получение длины пакета, 2 портa", e); }
@@ -2283,7 +2280,7 @@ namespace HardwareUtility
                         default:
                             try
                             {
-                                count = (int)list.Count;
+                                count = list.Count;
                             }
                             catch (Exception e) { Log("Ошибка FindDevice(), получение длины пакета, 2 портa", e); }
                             break;

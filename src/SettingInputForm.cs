@@ -82,7 +82,7 @@ namespace HardwareUtility
             ));
             // One required digit after up to four optional ones, so one to five digits.
             parsers.Add(typeof(int), new InputProcesing("99990",
-                (string s) => { try { int i = int.Parse(s); return true; } catch { return false; } },
+                (string s) => { try { int.Parse(s); return true; } catch { return false; } },
                 (KeyPressEventArgs e) =>
                 {
                     if (e.KeyChar == '\r')
@@ -98,7 +98,7 @@ namespace HardwareUtility
             ));
             // Up to eight characters, all optional.
             parsers.Add(typeof(NameString), new InputProcesing("CCCCCCCC",
-                (string s) => { try { NameString n = NameString.Parse(s); return true; } catch { return false; } },
+                (string s) => { try { NameString.Parse(s); return true; } catch { return false; } },
                 (KeyPressEventArgs e) =>
                 {
                     if (e.KeyChar == '\r')

@@ -535,8 +535,7 @@ namespace HardwareUtility
                 .OfType<System.Collections.DictionaryEntry>()
                 .FirstOrDefault(e => e.Value.ToString() == value);
 
-            string retval = entry.Key.ToString();
-            return retval;
+            return entry.Key.ToString();
         }
 
         internal bool HasExcessPackets { get { return hasexcesspackets; } }
