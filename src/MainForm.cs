@@ -925,8 +925,7 @@ namespace HardwareUtility
                     sock.Send(Encoding.Default.GetBytes("\0\0\0\0MSC"));
                     sock.Receive(buf);
                     while (sock.Available > 0) sock.Receive(buf);
-                    byte[] pkt = CommonMethods.MakeLBusPacket(new byte[] { oldaddr, 0x05, 0xfd, 0x00, newaddr });
-                    sock.Send(pkt);
+                    sock.Send(CommonMethods.MakeLBusPacket(new byte[] { oldaddr, 0x05, 0xfd, 0x00, newaddr }));
                     sock.Receive(buf);
                     // Only the first byte of the last reply decides success; 0x41 updates the
                     // stored bus address.

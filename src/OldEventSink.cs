@@ -232,11 +232,10 @@ namespace HardwareUtility
                 // on a byte and resyncs.
                 if (next[i] < 0) continue;
                 int end = next[i];
-                byte[] tryevt = list.GetRange(i, end - i).ToArray();
                 if (OnEvent != null)
                 {
                     OldEvent evt = new OldEvent();
-                    evt.Event = tryevt;
+                    evt.Event = list.GetRange(i, end - i).ToArray();
                     evt.SourceAddress = ((IPEndPoint)socket.RemoteEndPoint).Address;
                     try
                     {
